@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using BepInEx;
 using BepInEx.Logging;
+using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
 using Steamworks;
@@ -141,6 +142,7 @@ namespace Example
                     break;
                 case "quit":
                     EngineLoop.Quit();
+                    Print("quit: " + PatchesLeft() + " methods still patched by " + PeakTp.Plugin.Guid);
                     break;
                 default:
                     throw new ArgumentException("unknown command '" + command + "'");
@@ -353,6 +355,11 @@ namespace Example
             // As the game does, the ping goes to every client as an RPC.
             pinger.GetComponent<PointPinger>().photonView.RPC("ReceivePoint_Rpc", RpcTarget.All, point, normal);
             EngineLoop.Frame();
+        }
+
+        private static int PatchesLeft()
+        {
+            return Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(PeakTp.Plugin.Guid));
         }
 
         private static void RunFrames(int count)

@@ -49,7 +49,9 @@ namespace Example
             while ((line = script.ReadLine()) != null)
             {
                 number++;
-                int hash = line.IndexOf('#');
+                // `#` starts a comment at the start of a line or after a space, so names such as
+                // <color=#00ff00> stay whole.
+                int hash = line.TrimStart().StartsWith("#", StringComparison.Ordinal) ? 0 : line.IndexOf(" #", StringComparison.Ordinal);
                 string text = (hash >= 0 ? line.Substring(0, hash) : line).Trim();
                 if (text.Length == 0)
                 {
@@ -182,8 +184,13 @@ namespace Example
                 player.CustomProperties["PlatformFamily"] = platform;
             }
             player.IsInactive = flags.Contains("inactive");
-            _players[actor] = player;
-            if (PhotonNetwork.CurrentRoom != null)
+            // A bot is no Photon player: the master's client runs its character.
+            bool bot = flags.Contains("bot");
+            if (!bot)
+            {
+                _players[actor] = player;
+            }
+            if (!bot && PhotonNetwork.CurrentRoom != null)
             {
                 PhotonNetwork.CurrentRoom.Players[actor] = player;
                 if (flags.Contains("master"))
@@ -202,11 +209,11 @@ namespace Example
 
             var go = new GameObject("Character " + args[2]);
             PhotonView view = go.AddComponent<PhotonView>();
-            view.Owner = player;
+            view.Owner = bot ? PhotonNetwork.MasterClient : player;
             go.AddComponent<CharacterInput>();
             Character character = go.AddComponent<Character>();
             character.characterName = args[2];
-            character.isBot = flags.Contains("bot");
+            character.isBot = bot;
             character.data.dead = flags.Contains("dead");
             character.data.passedOut = flags.Contains("down");
             character.data.fullyPassedOut = flags.Contains("out");
@@ -372,6 +379,7 @@ namespace Example
 
         private void PrintScreen()
         {
+            Print("screen: cursor " + Cursor.lockState + (Cursor.visible ? " visible" : " hidden"));
             foreach (GUIControlRecord record in GUIState.LastFrame)
             {
                 Print("screen: " + record.Kind + " " + record.Rect + " \"" + record.Text + "\""
@@ -405,7 +413,23 @@ namespace Example
             Print("show: " + actor + " " + c.characterName + " at " + c.transform.position + " " + state
                 + " statuses=" + string.Join(",", statuses.Select(v => v.ToString("0.##", CultureInfo.InvariantCulture)))
                 + " items=" + (items.Count > 0 ? string.Join(",", items) : "none")
-                + " stuck=" + (c.IsStuck() ? "yes" : "no"));
+                + " stuck=" + (c.IsStuck() ? "yes" : "no")
+                + (c.IsLocal ? " candoinput=" + (c.CanDoInput() ? "yes" : "no") + " input=" + SampledInput(c) : string.Empty));
+        }
+
+        /// <summary>What the game sampled in the last frame: the movement and the pressed actions.</summary>
+        private static string SampledInput(Character c)
+        {
+            CharacterInput input = c.GetComponent<CharacterInput>();
+            var pressed = new List<string>();
+            if (input.movementInput.sqrMagnitude > 0f) pressed.Add("move");
+            if (input.jumpWasPressed) pressed.Add("jump");
+            if (input.pauseWasPressed) pressed.Add("pause");
+            if (input.crouchWasPressed) pressed.Add("crouch");
+            if (input.sprintWasPressed) pressed.Add("sprint");
+            if (input.interactWasPressed) pressed.Add("interact");
+            if (input.dropWasPressed) pressed.Add("drop");
+            return pressed.Count > 0 ? string.Join(",", pressed) : "none";
         }
 
         private void PrintFile(string which)

@@ -37,9 +37,9 @@ namespace PeakTp.Tests
             {
                 Assert.Contains("[" + section + "]", cfg);
             }
-            foreach (string key in new[] { "ToggleKey = F5", "CloseOnEscape = True", "ShowSelf = True", "DefaultCategoryMode = Color", "RefreshSeconds = 0.75",
-                "PreferSteamName = False", "UiScale = 1", "TeleportPoof = True", "NonHostItemRecovery = True", "AutoTeleportOnPing = False",
-                "AllowReviveFallback = False", "StickTeleportMaxDistance = 0", "StickUnstickDelayMs = 350", "BatchDelayMs = 180", "SelfTest = True" })
+            foreach (string key in new[] { "ToggleKey = F5", "CloseOnEscape = true", "ShowSelf = true", "DefaultCategoryMode = Color", "RefreshSeconds = 0.75",
+                "PreferSteamName = false", "UiScale = 1", "TeleportPoof = true", "NonHostItemRecovery = true", "AutoTeleportOnPing = false",
+                "AllowReviveFallback = false", "StickTeleportMaxDistance = 0", "StickUnstickDelayMs = 350", "BatchDelayMs = 180", "SelfTest = true" })
             {
                 Assert.Contains(key, cfg);
             }

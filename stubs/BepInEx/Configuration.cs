@@ -46,7 +46,8 @@ namespace BepInEx.Configuration
 
         internal string SerializedValue
         {
-            get { return Convert.ToString(BoxedValue, CultureInfo.InvariantCulture); }
+            // Booleans are written in lower case, as the loader's files have them.
+            get { return BoxedValue is bool flag ? (flag ? "true" : "false") : Convert.ToString(BoxedValue, CultureInfo.InvariantCulture); }
         }
 
         /// <summary>Reads the file's text; text that does not parse leaves the value as it is.</summary>

@@ -20,6 +20,13 @@ namespace PeakTp.Tests
 
         internal static string FavoritesPath(string game) => Path.Combine(ConfigDir(game), "com.github.jallaria.peaktp", "favorites.json");
 
+        /// <summary>Writes the game's cfg before the plugin first reads it.</summary>
+        internal static void WriteCfg(string game, string text)
+        {
+            Directory.CreateDirectory(ConfigDir(game));
+            File.WriteAllText(CfgPath(game), text);
+        }
+
         internal static string Run(string script, string game = null)
         {
             game ??= NewGame();

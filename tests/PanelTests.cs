@@ -81,7 +81,7 @@ namespace PeakTp.Tests
         public void SettingsStepClampToggleAndResetOnlyTheExperimentalEntries()
         {
             string game = HostRun.NewGame();
-            WriteCfg(game, "[" + ModConfig.SectionTeleport + "]\nAllowReviveFallback = true\nStickTeleportMaxDistance = 500\n"
+            HostRun.WriteCfg(game, "[" + ModConfig.SectionTeleport + "]\nAllowReviveFallback = true\nStickTeleportMaxDistance = 500\n"
                 + "StickUnstickDelayMs = 100\nNonHostItemRecovery = false\nAutoTeleportOnPing = true\n"
                 + "[" + ModConfig.SectionUi + "]\nUiScale = 1.25\n[" + ModConfig.SectionGeneral + "]\nRefreshSeconds = 2\n");
             // The third stepper is 批量传送间隔, the fifth 硬传送释放延迟 (lower bound 100).
@@ -106,7 +106,7 @@ namespace PeakTp.Tests
         public void AboutShowsVersionCurrentKeyAndPaths()
         {
             string game = HostRun.NewGame();
-            WriteCfg(game, "[" + ModConfig.SectionGeneral + "]\nToggleKey = F8\n");
+            HostRun.WriteCfg(game, "[" + ModConfig.SectionGeneral + "]\nToggleKey = F8\n");
             string output = HostRun.Run(Room + "key F8\nclick 关于\nscreen\n", game);
             string about = Blocks(output, "screen: cursor", "screen: ")[0];
             AssertControl(about, "label", "版本：v1.3.2");
@@ -144,12 +144,6 @@ namespace PeakTp.Tests
                 }
             }
             return blocks.ConvertAll(b => string.Join("\n", b));
-        }
-
-        private static void WriteCfg(string game, string text)
-        {
-            Directory.CreateDirectory(HostRun.ConfigDir(game));
-            File.WriteAllText(HostRun.CfgPath(game), text);
         }
     }
 }

@@ -42,7 +42,7 @@ namespace PeakTp.Tests
             Assert.DoesNotContain(labels, l => l.Contains("Bot"));
 
             string game = HostRun.NewGame();
-            WriteCfg(game, "[" + ModConfig.SectionGeneral + "]\nShowSelf = false\n");
+            HostRun.WriteCfg(game, "[" + ModConfig.SectionGeneral + "]\nShowSelf = false\n");
             screen = Screens(HostRun.Run(Open + "screen\n", game)).Last();
             Assert.Equal(new[] { "Host", "Dead", "Phone" }, Rows(screen).Select(r => r.Substring(0, r.IndexOf(" / "))));
         }
@@ -256,12 +256,6 @@ namespace PeakTp.Tests
         {
             List<string> labels = Texts(screen, "label");
             return string.Join("|", labels.Skip(labels.IndexOf("玩家详情")));
-        }
-
-        private static void WriteCfg(string game, string text)
-        {
-            Directory.CreateDirectory(HostRun.ConfigDir(game));
-            File.WriteAllText(HostRun.CfgPath(game), text);
         }
     }
 }

@@ -23,7 +23,7 @@ namespace PeakTp.Tests
             Assert.Contains("失败 0 项。 PASS", HostRun.Run("load\n"));
 
             string game = HostRun.NewGame();
-            WriteCfg(game, "[" + ModConfig.SectionDebug + "]\nSelfTest = false\n");
+            HostRun.WriteCfg(game, "[" + ModConfig.SectionDebug + "]\nSelfTest = false\n");
             Assert.DoesNotContain("[自检]", HostRun.Run("load\n", game));
         }
 
@@ -51,7 +51,7 @@ namespace PeakTp.Tests
         public void EditedToggleKeyIsHonouredAndABadOneFallsBackToF5(string value, string loaded, bool warned)
         {
             string game = HostRun.NewGame();
-            WriteCfg(game, "[" + ModConfig.SectionGeneral + "]\nToggleKey = " + value + "\n");
+            HostRun.WriteCfg(game, "[" + ModConfig.SectionGeneral + "]\nToggleKey = " + value + "\n");
             string output = HostRun.Run("load\n", game);
             Assert.Contains(loaded, output);
             Assert.Equal(warned, output.Contains("[Warning: PEAK 玩家传送面板] 配置中的 ToggleKey \"nonsense\" 无法识别，已回退到 F5。"));
@@ -61,7 +61,7 @@ namespace PeakTp.Tests
         public void LegacyDistanceAndTakeoverKeyAreMigrated()
         {
             string game = HostRun.NewGame();
-            WriteCfg(game, "[" + ModConfig.SectionTeleport + "]\nStickTeleportMaxDistance = 300\nAllowHostTakeover = true\nBatchDelayMs = 240\n");
+            HostRun.WriteCfg(game, "[" + ModConfig.SectionTeleport + "]\nStickTeleportMaxDistance = 300\nAllowHostTakeover = true\nBatchDelayMs = 240\n");
             HostRun.Run("load\n", game);
             string cfg = File.ReadAllText(HostRun.CfgPath(game));
             Assert.Contains("StickTeleportMaxDistance = 0", cfg);
@@ -76,12 +76,6 @@ namespace PeakTp.Tests
             string output = HostRun.Run("load\nframes 2\nquit\n", game);
             Assert.Contains("quit: 0 methods still patched by com.github.jallaria.peaktp", output);
             Assert.True(File.Exists(HostRun.CfgPath(game)));
-        }
-
-        private static void WriteCfg(string game, string text)
-        {
-            Directory.CreateDirectory(HostRun.ConfigDir(game));
-            File.WriteAllText(HostRun.CfgPath(game), text);
         }
     }
 }

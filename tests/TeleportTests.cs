@@ -162,8 +162,7 @@ namespace PeakTp.Tests
         private static string Game(string teleportSettings)
         {
             string game = HostRun.NewGame();
-            Directory.CreateDirectory(HostRun.ConfigDir(game));
-            File.WriteAllText(HostRun.CfgPath(game), "[" + ModConfig.SectionTeleport + "]\n" + teleportSettings);
+            HostRun.WriteCfg(game, "[" + ModConfig.SectionTeleport + "]\n" + teleportSettings);
             return game;
         }
 

@@ -149,15 +149,12 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static float time { get; private set; }
-        public static float deltaTime => EngineLoop.FrameSeconds;
 
         internal static void Advance(float seconds)
         {
             frameCount++;
             unscaledTime += seconds;
             realtimeSinceStartup += seconds;
-            time += seconds;
         }
     }
 
@@ -219,11 +216,6 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color color)
         {
             _pixels[y * _width + x] = color;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            return _pixels[y * _width + x];
         }
 
         public void Apply()

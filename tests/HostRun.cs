@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
@@ -48,5 +49,35 @@ namespace PeakTp.Tests
             process.WaitForExit();
             return output + error;
         }
+    
+        /// <summary>The output's lines that start with the prefix.</summary>
+        internal static string[] Lines(string output, string prefix)
+        {
+            return Array.FindAll(output.Replace("\r", string.Empty).Split('\n'), l => l.StartsWith(prefix));
+        }
+
+        /// <summary>Each block starts at a line with the marker and runs on over the lines with the prefix.</summary>
+        internal static List<string> Blocks(string output, string marker, string prefix)
+        {
+            var blocks = new List<List<string>>();
+            bool inBlock = false;
+            foreach (string line in output.Replace("\r", string.Empty).Split('\n'))
+            {
+                bool start = line.StartsWith(marker);
+                if (start)
+                {
+                    blocks.Add(new List<string>());
+                }
+                inBlock = start || (inBlock && line.StartsWith(prefix));
+                if (inBlock)
+                {
+                    blocks[blocks.Count - 1].Add(line);
+                }
+            }
+            return blocks.ConvertAll(b => string.Join("\n", b));
+        }
+
+        /// <summary>What each `screen` command printed, its cursor line first, one string per command.</summary>
+        internal static List<string> Screens(string output) => Blocks(output, "screen: cursor", "screen: ");
     }
 }

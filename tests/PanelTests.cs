@@ -14,7 +14,7 @@ namespace PeakTp.Tests
         public void F5OpensThePanelAndEscapeOrCloseShutsItWithoutPausing()
         {
             string output = HostRun.Run(Room + "screen\nkey F5\nscreen\nkey Escape\nscreen\nkey F5\nclick 关闭\nscreen\n");
-            List<string> screens = Blocks(output, "screen: cursor", "screen: ");
+            List<string> screens = HostRun.Screens(output);
             Assert.Equal(4, screens.Count);
 
             // The game keeps the cursor locked and hidden while playing.
@@ -39,7 +39,7 @@ namespace PeakTp.Tests
         public void SpaceNeitherJumpsNorReachesTheGameWhileOpen()
         {
             string output = HostRun.Run(Room + "key F5\nkey Space\nshow 1\nkey Escape\nshow 1\nkey Space\nshow 1\n");
-            string[] shows = Lines(output, "show: 1 ");
+            string[] shows = HostRun.Lines(output, "show: 1 ");
             Assert.Equal(3, shows.Length);
             Assert.Contains("at (0.00, 0.00, 0.00)", shows[0]);
             Assert.EndsWith("candoinput=no input=none", shows[0]);
@@ -47,7 +47,7 @@ namespace PeakTp.Tests
             Assert.EndsWith("candoinput=yes input=none", shows[1]);
             Assert.Contains("at (0.00, 1.00, 0.00)", shows[2]);
             Assert.EndsWith("candoinput=yes input=jump", shows[2]);
-            Assert.Single(Lines(output, "[Unity] Me jumps"));
+            Assert.Single(HostRun.Lines(output, "[Unity] Me jumps"));
             Assert.DoesNotContain("pause menu opened", output);
         }
 
@@ -61,7 +61,7 @@ namespace PeakTp.Tests
             game = HostRun.NewGame();
             string output = HostRun.Run(Room + "key F5\nclick 改键\nframes 2\nkey Space\nscreen\nkey F8\nfile cfg\nscreen\n"
                 + "key F8\nscreen\nkey F5\nscreen\nkey F8\nscreen\n", game);
-            List<string> screens = Blocks(output, "screen: cursor", "screen: ");
+            List<string> screens = HostRun.Screens(output);
             Assert.Equal(5, screens.Count);
 
             // Space is no capture key: capture keeps waiting.
@@ -69,7 +69,7 @@ namespace PeakTp.Tests
             AssertControl(screens[0], "label", "Esc 取消 · 当前按键：F5");
             Assert.DoesNotContain("jumps", output);
 
-            Assert.Contains("| ToggleKey = F8", Blocks(output, "file: ", "| ")[0]);
+            Assert.Contains("| ToggleKey = F8", HostRun.Blocks(output, "file: ", "| ")[0]);
             AssertControl(screens[1], "label", "开关按键已改为 F8。");
             // F8 closes, F5 does nothing, F8 opens again.
             Assert.Equal("screen: cursor Locked hidden", screens[2]);
@@ -87,7 +87,7 @@ namespace PeakTp.Tests
             // The third stepper is 批量传送间隔, the fifth 硬传送释放延迟 (lower bound 100).
             string output = HostRun.Run(Room + "key F5\nclick 设置\nclick + 3\nclick - 5\nclick \" 传送烟雾特效\"\nfile cfg\n"
                 + "click 恢复实验功能默认值\nfile cfg\n", game);
-            List<string> files = Blocks(output, "file: ", "| ");
+            List<string> files = HostRun.Blocks(output, "file: ", "| ");
             Assert.Equal(2, files.Count);
 
             foreach (string line in new[] { "BatchDelayMs = 200", "StickUnstickDelayMs = 100", "TeleportPoof = false" })
@@ -108,7 +108,7 @@ namespace PeakTp.Tests
             string game = HostRun.NewGame();
             HostRun.WriteCfg(game, "[" + ModConfig.SectionGeneral + "]\nToggleKey = F8\n");
             string output = HostRun.Run(Room + "key F8\nclick 关于\nscreen\n", game);
-            string about = Blocks(output, "screen: cursor", "screen: ")[0];
+            string about = HostRun.Screens(output)[0];
             AssertControl(about, "label", "版本：v1.3.2");
             AssertControl(about, "label", "· F8：打开 / 关闭面板");
             AssertControl(about, "label", "配置：" + HostRun.CfgPath(game));
@@ -118,32 +118,6 @@ namespace PeakTp.Tests
         private static void AssertControl(string screen, string kind, string text)
         {
             Assert.Matches(new Regex("(?m)^screen: " + kind + " \\S+ \\S+ \"" + Regex.Escape(text) + "\""), screen);
-        }
-
-        private static string[] Lines(string output, string prefix)
-        {
-            return System.Array.FindAll(output.Replace("\r", string.Empty).Split('\n'), l => l.StartsWith(prefix));
-        }
-
-        /// <summary>Each block starts at a line with the marker and runs on over the lines with the prefix.</summary>
-        private static List<string> Blocks(string output, string marker, string prefix)
-        {
-            var blocks = new List<List<string>>();
-            bool inBlock = false;
-            foreach (string line in output.Replace("\r", string.Empty).Split('\n'))
-            {
-                bool start = line.StartsWith(marker);
-                if (start)
-                {
-                    blocks.Add(new List<string>());
-                }
-                inBlock = start || (inBlock && line.StartsWith(prefix));
-                if (inBlock)
-                {
-                    blocks[blocks.Count - 1].Add(line);
-                }
-            }
-            return blocks.ConvertAll(b => string.Join("\n", b));
         }
     }
 }

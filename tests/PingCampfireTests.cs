@@ -36,7 +36,7 @@ namespace PeakTp.Tests
     frames 2
     screen
     ");
-            List<string> screens = Screens(output);
+            List<string> screens = HostRun.Screens(output);
             // Marking closes the panel; Bob's ping neither records nor reopens it.
             Assert.Equal(new[] { "screen: cursor Locked hidden" }, screens[0].Split('\n'));
             Assert.Equal(screens[0], screens[1]);
@@ -75,7 +75,7 @@ namespace PeakTp.Tests
             Assert.Equal(1, Count(output, "RPC WarpPlayerRPC -> All"));
             Assert.Contains("[传送] 已自动传送到 Ping 标点。", output);
             Assert.Contains("show: 1 Me at (5.10, 2.07, 6.00) alive", output);
-            Assert.Equal(new[] { "screen: cursor Locked hidden" }, Screens(output).Last().Split('\n'));
+            Assert.Equal(new[] { "screen: cursor Locked hidden" }, HostRun.Screens(output).Last().Split('\n'));
         }
 
         [Fact]
@@ -111,7 +111,7 @@ namespace PeakTp.Tests
     show 3
     show 4
     ");
-            string before = Screens(output)[0];
+            string before = HostRun.Screens(output)[0];
             Assert.Contains("\"勾选/目标 → 标点\" disabled", before);
             Assert.Contains("\"全部玩家 → 标点\" disabled", before);
 
@@ -159,7 +159,7 @@ namespace PeakTp.Tests
     show 2
     show 3
     ");
-            string list = Screens(output)[0];
+            string list = HostRun.Screens(output)[0];
             Assert.Contains("label 458,291 238x22 \"篝火 #1\"", list);
             Assert.Contains("label 458,312 238x20 \"标记点 · 熄灭 · 5m\"", list);
             Assert.Contains("label 458,337 238x22 \"篝火 #2\"", list);
@@ -179,7 +179,7 @@ namespace PeakTp.Tests
             Assert.Contains("show: 2 Bob at (30.00, 0.85, 40.00)", all);
             Assert.Contains("show: 3 Cat at (3.09, 0.85, 3.00)", all);
 
-            string empty = Screens(HostRun.Run(Room + "load\nkey F5\nclick 篝火\nscreen\n"))[0];
+            string empty = HostRun.Screens(HostRun.Run(Room + "load\nkey F5\nclick 篝火\nscreen\n"))[0];
             Assert.Contains("\"当前场景没有找到篝火。\"", empty);
             Assert.Contains("\"（0） · 已选 0\"", empty);
         }
@@ -198,28 +198,10 @@ namespace PeakTp.Tests
     frames 2
     screen
     ");
-            List<string> screens = Screens(output);
+            List<string> screens = HostRun.Screens(output);
             Assert.Equal(new[] { "screen: cursor Locked hidden" }, screens[0].Split('\n'));
             Assert.Contains("\"已捕获 Ping 标点：2.0, 4.4, 4.0\"", screens[1]);
             Assert.Contains("\"标记点：2.0, 3.0, 4.0\"", screens[1]);
-        }
-
-        /// <summary>The lines each `screen` command printed, one string per command.</summary>
-        private static List<string> Screens(string output)
-        {
-            var screens = new List<string>();
-            foreach (string line in output.Replace("\r", string.Empty).Split('\n').Where(l => l.StartsWith("screen: ")))
-            {
-                if (line.StartsWith("screen: cursor "))
-                {
-                    screens.Add(line);
-                }
-                else
-                {
-                    screens[screens.Count - 1] += "\n" + line;
-                }
-            }
-            return screens;
         }
 
         private static int Count(string text, string part)

@@ -193,19 +193,7 @@ namespace PeakTp.Tests
         /// <summary>Each `screen` command's control lines, in order.</summary>
         private static List<string[]> Screens(string output)
         {
-            var screens = new List<List<string>>();
-            foreach (string line in output.Split('\n').Select(l => l.TrimEnd('\r')))
-            {
-                if (line.StartsWith("screen: cursor"))
-                {
-                    screens.Add(new List<string>());
-                }
-                else if (screens.Count > 0 && line.StartsWith("screen: "))
-                {
-                    screens[screens.Count - 1].Add(line);
-                }
-            }
-            return screens.Select(s => s.ToArray()).ToList();
+            return HostRun.Screens(output).Select(s => s.Split('\n').Skip(1).ToArray()).ToList();
         }
 
         private static List<string> Texts(string[] screen, string kind)

@@ -84,7 +84,7 @@ namespace PeakTp.Tests
                 + "click →我 2\nframes 1\nshow 3\nwait 2\nshow 3\n"
                 + "box 1.35,6,0 2,3,2\nclick →我 3\nframes 1\nshow 4\n", Game("AllowReviveFallback = true\n"));
 
-            string[] bob = ShowLines(output, "3 Bob");
+            string[] bob = HostRun.Lines(output, "show: 3 Bob ");
             Assert.Equal("show: 3 Bob at (1.35, 5.35, 0.00) alive statuses=0,0,0,0,0,0,0,0,0 items=250:33 stuck=no", bob[0]);
             Assert.Equal("show: 3 Bob at (1.35, 5.35, 0.00) alive statuses=0,0,0,0,0,0,0,0,0 items=0:11,1:22,250:33 stuck=no", bob[1]);
             Assert.Equal(2, Regex.Matches(output, @"RPC RequestPickup -> MasterClient \(view \d+\)").Count);
@@ -164,11 +164,6 @@ namespace PeakTp.Tests
             string game = HostRun.NewGame();
             HostRun.WriteCfg(game, "[" + ModConfig.SectionTeleport + "]\n" + teleportSettings);
             return game;
-        }
-
-        private static string[] ShowLines(string output, string who)
-        {
-            return output.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith("show: " + who + " ")).ToArray();
         }
     }
 }

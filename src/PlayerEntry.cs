@@ -171,13 +171,14 @@ namespace PeakTp
                 return true;
             }
 
-            // 兼容直接搜索 SteamID64 / Actor 数字。
+            // 兼容直接搜索 SteamID64 / Actor 数字（Actor 可带 #，如列表所示）。
             string trimmed = query.Trim();
             if (SteamId != 0 && SteamId.ToString(CultureInfo.InvariantCulture).IndexOf(trimmed, System.StringComparison.Ordinal) >= 0)
             {
                 return true;
             }
-            if (ActorNumber > 0 && ActorNumber.ToString(CultureInfo.InvariantCulture).IndexOf(trimmed, System.StringComparison.Ordinal) >= 0)
+            string actor = trimmed.Length > 1 && trimmed[0] == '#' ? trimmed.Substring(1) : trimmed;
+            if (ActorNumber > 0 && ActorNumber.ToString(CultureInfo.InvariantCulture).IndexOf(actor, System.StringComparison.Ordinal) >= 0)
             {
                 return true;
             }

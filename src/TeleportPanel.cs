@@ -34,6 +34,7 @@ internal sealed class TeleportPanel : MonoBehaviour
     private int _tab;
     private bool _showDetails;
     private bool _capturingKey;
+    private int _captureCancelFrame = -1;
     /// <summary>
     /// Frame on which key capture started. -1 means capture has never been armed.
     /// </summary>
@@ -268,6 +269,7 @@ internal sealed class TeleportPanel : MonoBehaviour
         if (KeyUtil.GetKeyDown(KeyCode.Escape))
         {
             _capturingKey = false;
+            _captureCancelFrame = Time.frameCount;
             Flash("已取消改键。");
             return;
         }
@@ -347,9 +349,10 @@ internal sealed class TeleportPanel : MonoBehaviour
         }
 
         // Escape is also handled here and the event is consumed, so no later IMGUI code sees the
-        // key press. During key capture Escape is left for UpdateKeyCapture to cancel.
+        // key press. During key capture Escape is left for UpdateKeyCapture to cancel, and so is
+        // the Escape of the frame in which it cancelled, which leaves the panel open.
         if (Event.current != null && Event.current.type == EventType.KeyDown
-            && Event.current.keyCode == KeyCode.Escape && !_capturingKey
+            && Event.current.keyCode == KeyCode.Escape && !_capturingKey && _captureCancelFrame != Time.frameCount
             && ModConfig.CloseOnEscape != null && ModConfig.CloseOnEscape.Value)
         {
             Close();

@@ -55,11 +55,15 @@ namespace PeakTp.Tests
         public void RebindTakesACaptureKeyIgnoresOthersAndEscapeCancels()
         {
             string game = HostRun.NewGame();
-            HostRun.Run(Room + "key F5\nclick 改键\nframes 2\nkey Escape\nkey F8\n", game);
+            string output = HostRun.Run(Room + "key F5\nclick 改键\nframes 2\nkey Escape\nscreen\nkey F8\n", game);
             Assert.Contains("ToggleKey = F5", File.ReadAllText(HostRun.CfgPath(game)));
+            // The Escape that cancels leaves the panel open with the flash.
+            string cancelled = HostRun.Screens(output)[0];
+            Assert.StartsWith("screen: cursor None visible", cancelled);
+            AssertControl(cancelled, "label", "已取消改键。");
 
             game = HostRun.NewGame();
-            string output = HostRun.Run(Room + "key F5\nclick 改键\nframes 2\nkey Space\nscreen\nkey F8\nfile cfg\nscreen\n"
+            output = HostRun.Run(Room + "key F5\nclick 改键\nframes 2\nkey Space\nscreen\nkey F8\nfile cfg\nscreen\n"
                 + "key F8\nscreen\nkey F5\nscreen\nkey F8\nscreen\n", game);
             List<string> screens = HostRun.Screens(output);
             Assert.Equal(5, screens.Count);

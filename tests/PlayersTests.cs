@@ -55,17 +55,18 @@ namespace PeakTp.Tests
                 + "type omb\nscreen\nclick 清空\n"
                 + "type 00010\nscreen\nclick 清空\n"
                 + "type 4\nscreen\nclick 清空\n"
+                + "type \"#4\"\nscreen\nclick 清空\n"
                 + "type 蓝色\nscreen\nclick 清空\n"
                 + "type macOS\nscreen\nclick 清空\n"
                 + "type xyz\nscreen\n");
             List<string[]> screens = Screens(output);
-            string[] expected = { "#3", "#3", "#1", "#4", "#2", "#3" };
+            string[] expected = { "#3", "#3", "#1", "#4", "#4", "#2", "#3" };
             for (int i = 0; i < expected.Length; i++)
             {
                 Assert.Equal(new[] { expected[i] }, Rows(screens[i]).Select(r => r.Split(" / ")[1].Split(' ')[0]));
             }
-            Assert.Empty(Rows(screens[6]));
-            Assert.Contains("没有匹配“xyz”的玩家。", Texts(screens[6], "label"));
+            Assert.Empty(Rows(screens[7]));
+            Assert.Contains("没有匹配“xyz”的玩家。", Texts(screens[7], "label"));
         }
 
         [Fact]

@@ -169,12 +169,12 @@ internal static class Favorites
 
         bool changed = false;
         // Once a Steam id becomes known, the Id moves to the steam- form, matching what
-        // BuildRecordId would give it.
+        // BuildRecordId would give it, unless another record already holds that Id.
         if (record.SteamId == 0 && entry.SteamId != 0)
         {
             record.SteamId = entry.SteamId;
             string preferred = "steam-" + entry.SteamId.ToString(CultureInfo.InvariantCulture);
-            if (!string.Equals(record.Id, preferred, StringComparison.Ordinal))
+            if (!string.Equals(record.Id, preferred, StringComparison.Ordinal) && FindById(preferred) == null)
             {
                 record.Id = preferred;
                 changed = true;

@@ -141,6 +141,8 @@ internal static class KeyUtil
         if (code == KeyCode.BackQuote) return Key.Backquote;
         if (code == KeyCode.Numlock) return Key.NumLock;
         if (code == KeyCode.Print) return Key.PrintScreen;
+        if (code == KeyCode.LeftControl) return Key.LeftCtrl;
+        if (code == KeyCode.RightControl) return Key.RightCtrl;
         if (code >= KeyCode.Keypad0 && code <= KeyCode.Keypad9)
             return Key.Numpad0 + (int)(code - KeyCode.Keypad0);
         if (code == KeyCode.KeypadPeriod) return Key.NumpadPeriod;

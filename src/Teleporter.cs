@@ -312,6 +312,11 @@ namespace PeakTp
             Enqueue(target, () =>
             {
                 Vector3 dest;
+                if (me == null)
+                {
+                    return new Vector3(float.NaN, float.NaN, float.NaN);
+                }
+
                 if (!TryGetBesidePosition(me, slot, out dest))
                 {
                     dest = SafeCenter(me) + Vector3.up;
@@ -327,7 +332,7 @@ namespace PeakTp
                 Vector3 dest;
                 if (!ArrowAnchorValid(anchor))
                 {
-                    return Vector3.zero;
+                    return new Vector3(float.NaN, float.NaN, float.NaN);
                 }
 
                 if (!TryGetBesidePosition(anchor, slot, out dest))

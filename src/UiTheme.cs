@@ -141,9 +141,13 @@ internal static class UiTheme
         _builtScale = Scale;
         _ready = true;
         // Fonts depend only on the scale, so the cache is dropped only on a real scale change.
-        // This stops stale-size fonts from piling up.
+        // Its fonts are destroyed first, so stale-size fonts don't pile up.
         if (Mathf.Abs(_builtFontScale - Scale) > 0.01f)
         {
+            foreach (Font font in FontCache.Values)
+            {
+                if (font != null) Object.Destroy(font);
+            }
             FontCache.Clear();
             // Must be set before any MakeBox call, which copies UiFont into the style. At Scale
             // 1.25 this is RoundToInt(20) = 20 pt.

@@ -114,7 +114,9 @@ namespace PeakTp.Tests
                 // All to Bob: Dan leaves after the first warp.
                 + "wait 1\nclick 全部 → 目标\nframes 1\nleave 4\nwait 2\nshow 1\nshow 3\nshow 5\n"
                 // All to me, cleared after the first warp.
-                + "wait 1\nclick 全部 → 我\nframes 1\nclick 清空队列\nwait 2\nscreen\n",
+                + "wait 1\nclick 全部 → 我\nframes 1\nclick 清空队列\nwait 2\nscreen\n"
+                // All to Bob again: Bob, the anchor, leaves after the first warp; the rest stay put.
+                + "wait 1\nclick 全部 → 目标\nframes 1\nleave 2\nwait 2\nshow 3\nshow 5\n",
                 Game("BatchDelayMs = 500\n"));
 
             string[] shows = output.Split('\n').Where(l => l.StartsWith("show: ")).Select(l => l.Substring(6, l.IndexOf(" alive") - 6)).ToArray();
@@ -122,7 +124,8 @@ namespace PeakTp.Tests
             {
                 "3 Cat at (11.35, 5.35, 0.00)", "4 Dan at (30.00, 5.00, 0.00)", "4 Dan at (11.97, 5.35, 0.00)",
                 "2 Bob at (1.35, 5.35, 0.00)", "3 Cat at (1.97, 5.35, 0.00)", "4 Dan at (2.59, 5.35, 0.00)",
-                "1 Ann at (2.70, 5.70, 0.00)", "3 Cat at (3.32, 5.70, 0.00)", "5 Eve at (2.70, 5.70, 0.55)"
+                "1 Ann at (2.70, 5.70, 0.00)", "3 Cat at (3.32, 5.70, 0.00)", "5 Eve at (2.70, 5.70, 0.55)",
+                "3 Cat at (3.32, 5.70, 0.00)", "5 Eve at (2.70, 5.70, 0.55)"
             }, shows);
             Assert.Contains("[传送] 勾选玩家 → Bob：已排队 2 人。", output);
             Assert.Contains("[传送] 勾选玩家 → Bob完成：成功 2，失败 0。", output);
@@ -131,8 +134,10 @@ namespace PeakTp.Tests
             Assert.Contains("[传送] 全部玩家 → Bob：已排队 4 人。", output);
             Assert.Contains("批量传送失败（全部玩家 → Bob）：目标角色已消失", output);
             Assert.Contains("[传送] 全部玩家 → Bob完成：成功 3，失败 1。", output);
+            Assert.Contains("[传送] 全部玩家 → Bob完成：成功 1，失败 2。", output);
 
-            string last = output.Substring(output.IndexOf("全部玩家 → 我：已排队 3 人。"));
+            int cleared = output.IndexOf("全部玩家 → 我：已排队 3 人。");
+            string last = output.Substring(cleared, output.IndexOf("全部玩家 → Bob：已排队 3 人。") - cleared);
             Assert.Single(Regex.Matches(last, "RPC WarpPlayerRPC"));
             Assert.DoesNotContain("全部玩家 → 我完成", last);
             Assert.Contains("\"已清空传送队列。\"", last);

@@ -312,7 +312,7 @@ namespace PeakTp
             Enqueue(target, () =>
             {
                 Vector3 dest;
-                if (me == null)
+                if (!ArrowAnchorValid(me))
                 {
                     return new Vector3(float.NaN, float.NaN, float.NaN);
                 }

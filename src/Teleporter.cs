@@ -77,8 +77,7 @@ namespace PeakTp
         /// <summary>推进已排队的下一次传送。</summary>
         internal static void Tick()
         {
-            int total = Jobs.Count;
-            if (total == 0)
+            if (Jobs.Count == 0)
             {
                 return;
             }
@@ -279,9 +278,8 @@ namespace PeakTp
                     basePos += new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * radius;
                 }
 
-                // Copied into a per-iteration local so each closure keeps its own destination.
-                Vector3 targetPosition = basePos;
-                Enqueue(player, () => targetPosition, label);
+                // basePos is declared inside the loop, so each closure keeps its own destination.
+                Enqueue(player, () => basePos, label);
                 count++;
             }
 
@@ -312,7 +310,7 @@ namespace PeakTp
             Enqueue(target, () =>
             {
                 Vector3 dest;
-                if (!ArrowAnchorValid(me))
+                if (!IsAnchorValid(me))
                 {
                     return new Vector3(float.NaN, float.NaN, float.NaN);
                 }
@@ -330,7 +328,7 @@ namespace PeakTp
             Enqueue(target, () =>
             {
                 Vector3 dest;
-                if (!ArrowAnchorValid(anchor))
+                if (!IsAnchorValid(anchor))
                 {
                     return new Vector3(float.NaN, float.NaN, float.NaN);
                 }
@@ -343,7 +341,7 @@ namespace PeakTp
             }, label);
         }
 
-        private static bool ArrowAnchorValid(Character anchor)
+        private static bool IsAnchorValid(Character anchor)
         {
             return anchor != null;
         }
@@ -807,10 +805,6 @@ namespace PeakTp
 
             try
             {
-                if (character.data != null)
-                {
-                    return NameUtil.Clean(character.characterName);
-                }
                 return NameUtil.Clean(character.characterName);
             }
             catch

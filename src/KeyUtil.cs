@@ -122,7 +122,7 @@ internal static class KeyUtil
         };
         KeyCode[] letters = new KeyCode[26];
         // Relies on A through Z being consecutive KeyCode values.
-        for (int i = 0; i < letters.Length; i++) letters[i] = (KeyCode)((int)KeyCode.A + i);
+        for (int i = 0; i < letters.Length; i++) letters[i] = KeyCode.A + i;
 
         KeyCode[] all = new KeyCode[fixedKeys.Length + digits.Length + letters.Length];
         System.Array.Copy(fixedKeys, 0, all, 0, fixedKeys.Length);
@@ -136,7 +136,7 @@ internal static class KeyUtil
         // Alpha0 is mapped on its own. Alpha1–Alpha9 are offsets from Digit1, while keypad digits
         // are offsets from Numpad0.
         if (code >= KeyCode.Alpha0 && code <= KeyCode.Alpha9)
-            return code == KeyCode.Alpha0 ? Key.Digit0 : Key.Digit1 + (int)(code - KeyCode.Alpha1);
+            return code == KeyCode.Alpha0 ? Key.Digit0 : Key.Digit1 + (code - KeyCode.Alpha1);
         if (code == KeyCode.Return) return Key.Enter;
         if (code == KeyCode.BackQuote) return Key.Backquote;
         if (code == KeyCode.Numlock) return Key.NumLock;
@@ -144,7 +144,7 @@ internal static class KeyUtil
         if (code == KeyCode.LeftControl) return Key.LeftCtrl;
         if (code == KeyCode.RightControl) return Key.RightCtrl;
         if (code >= KeyCode.Keypad0 && code <= KeyCode.Keypad9)
-            return Key.Numpad0 + (int)(code - KeyCode.Keypad0);
+            return Key.Numpad0 + (code - KeyCode.Keypad0);
         if (code == KeyCode.KeypadPeriod) return Key.NumpadPeriod;
         if (code == KeyCode.KeypadDivide) return Key.NumpadDivide;
         if (code == KeyCode.KeypadMultiply) return Key.NumpadMultiply;

@@ -312,7 +312,7 @@ namespace PeakTp
             }
             try
             {
-                if (Matches(player.GetItemSlot((byte)250), saved))
+                if (Matches(player.GetItemSlot(250), saved))
                 {
                     return true;
                 }

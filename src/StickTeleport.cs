@@ -322,7 +322,7 @@ namespace PeakTp
 
             // 可选上限：0 = 不限
             float max = ModConfig.StickTeleportMaxRange;
-            if (max > 0f && Vector3.Distance(TransporterCenter(target), destination) > max)
+            if (max > 0f && Vector3.Distance(TargetCenter(target), destination) > max)
             {
                 error = "目标超过硬传送最大距离 " + max.ToString("0") + "m";
                 return false;
@@ -342,7 +342,7 @@ namespace PeakTp
 
             RaycastHit hit;
             if (Physics.Raycast(hip + Vector3.up * 2f, Vector3.down, out hit, 8f,
-                    (int)HelperFunctions.AllPhysicalExceptCharacter, QueryTriggerInteraction.Ignore)
+                    HelperFunctions.AllPhysicalExceptCharacter, QueryTriggerInteraction.Ignore)
                 && hit.point.y <= hip.y + 0.5f)
             {
                 float minY = hit.point.y + 0.95f;
@@ -354,7 +354,7 @@ namespace PeakTp
 
             for (int i = 0; i < 4; i++)
             {
-                if (!Physics.CheckSphere(hip, 0.28f, (int)HelperFunctions.AllPhysicalExceptCharacter, QueryTriggerInteraction.Ignore))
+                if (!Physics.CheckSphere(hip, 0.28f, HelperFunctions.AllPhysicalExceptCharacter, QueryTriggerInteraction.Ignore))
                 {
                     break;
                 }
@@ -362,7 +362,7 @@ namespace PeakTp
                 hip.y += 0.4f;
             }
 
-            if (Physics.CheckSphere(hip, 0.28f, (int)HelperFunctions.AllPhysicalExceptCharacter, QueryTriggerInteraction.Ignore))
+            if (Physics.CheckSphere(hip, 0.28f, HelperFunctions.AllPhysicalExceptCharacter, QueryTriggerInteraction.Ignore))
             {
                 error = "落点位于几何体内部";
                 return Vector3.zero;
@@ -406,7 +406,7 @@ namespace PeakTp
             }
         }
 
-        private static Vector3 TransporterCenter(Character character)
+        private static Vector3 TargetCenter(Character character)
         {
             try
             {

@@ -71,10 +71,10 @@ internal sealed class TeleportPanel : MonoBehaviour
 
     private bool _savedCursorVisible;
     /// <summary>
-    /// -1 means no cursor state has been saved. Open stores the CursorLockMode as a float, and
+    /// -1 means no cursor state has been saved. Open stores the CursorLockMode as an int, and
     /// Close restores it only when the value is 0 or more.
     /// </summary>
-    private float _savedLockState = -1f;
+    private int _savedLockState = -1;
 
     /// <summary>
     /// Scratch lists refilled on every OnGUI event by BuildLists and the list views. They are
@@ -226,7 +226,7 @@ internal sealed class TeleportPanel : MonoBehaviour
         _reopenAfterPing = false;
         // The cursor state is saved before it is overridden, so Close can return the game to
         // whatever lock mode it had.
-        _savedLockState = (float)(int)Cursor.lockState;
+        _savedLockState = (int)Cursor.lockState;
         _savedCursorVisible = Cursor.visible;
         Cursor.lockState = CursorLockMode.None;
         Cursor.visible = true;
@@ -248,9 +248,9 @@ internal sealed class TeleportPanel : MonoBehaviour
         // check in Update.
         if (Application.isFocused)
         {
-            if (_savedLockState >= 0f)
+            if (_savedLockState >= 0)
             {
-                Cursor.lockState = (CursorLockMode)(int)_savedLockState;
+                Cursor.lockState = (CursorLockMode)_savedLockState;
             }
             Cursor.visible = _savedCursorVisible;
         }
@@ -859,8 +859,8 @@ internal sealed class TeleportPanel : MonoBehaviour
         float rightEdge = row.xMax - UiTheme.Px(8f);
         // Button slots are laid out from the right edge leftwards, and rightEdge moves past each
         // slot. What remains becomes rightTags, the left edge of the button strip.
-        Rect deleteRect = new Rect(rightEdge - UiTheme.Px(54f), row.y + UiTheme.Px(16f), UiTheme.Px(54f), UiTheme.Px(24f)); rightEdge -= UiTheme.Px(PlayerRowHeight);
-        Rect favRect = new Rect(rightEdge - UiTheme.Px(64f), row.y + UiTheme.Px(16f), UiTheme.Px(64f), UiTheme.Px(24f)); rightEdge -= UiTheme.Px(68f);
+        Rect favoriteRect = new Rect(rightEdge - UiTheme.Px(54f), row.y + UiTheme.Px(16f), UiTheme.Px(54f), UiTheme.Px(24f)); rightEdge -= UiTheme.Px(58f);
+        Rect targetRect = new Rect(rightEdge - UiTheme.Px(64f), row.y + UiTheme.Px(16f), UiTheme.Px(64f), UiTheme.Px(24f)); rightEdge -= UiTheme.Px(68f);
         Rect clearRect = new Rect(rightEdge - UiTheme.Px(52f), row.y + UiTheme.Px(16f), UiTheme.Px(52f), UiTheme.Px(24f)); rightEdge -= UiTheme.Px(56f);
         Rect towardLocal = new Rect(rightEdge - UiTheme.Px(38f), row.y + UiTheme.Px(16f), UiTheme.Px(38f), UiTheme.Px(24f)); rightEdge -= UiTheme.Px(42f);
         Rect towardTarget = new Rect(rightEdge - UiTheme.Px(38f), row.y + UiTheme.Px(16f), UiTheme.Px(38f), UiTheme.Px(24f)); rightEdge -= UiTheme.Px(42f);
@@ -894,7 +894,7 @@ internal sealed class TeleportPanel : MonoBehaviour
         // before row registration.
         if (entry.IsOfflineFavorite)
         {
-            if (GUI.Button(deleteRect, "移除收藏", UiTheme.Button))
+            if (GUI.Button(favoriteRect, "移除收藏", UiTheme.Button))
             {
                 Favorites.Toggle(entry);
                 Flash("已移除收藏：" + entry.DisplayName);
@@ -918,7 +918,7 @@ internal sealed class TeleportPanel : MonoBehaviour
                 _playerSelection.FocusOnly(entry.Key);
                 Teleporter.TryTeleportToLocal(entry.Character);
             }
-            if (GUI.Button(favRect, string.Equals(_targetKey, entry.Key, StringComparison.Ordinal) ? "目标 ✓" : "设为目标", UiTheme.Button))
+            if (GUI.Button(targetRect, string.Equals(_targetKey, entry.Key, StringComparison.Ordinal) ? "目标 ✓" : "设为目标", UiTheme.Button))
             {
                 _targetKey = entry.Key;
                 _playerSelection.FocusOnly(entry.Key);
@@ -937,7 +937,7 @@ internal sealed class TeleportPanel : MonoBehaviour
             }
         }
 
-        if (GUI.Button(deleteRect, Favorites.Contains(entry) ? "★ 已藏" : "☆ 收藏", UiTheme.Button))
+        if (GUI.Button(favoriteRect, Favorites.Contains(entry) ? "★ 已藏" : "☆ 收藏", UiTheme.Button))
         {
             bool fav = Favorites.Toggle(entry);
             Flash((fav ? "已收藏：" : "已取消收藏：") + entry.DisplayName);
@@ -1650,7 +1650,7 @@ internal sealed class TeleportPanel : MonoBehaviour
         PrunePlayerSelection();
     }
 
-    // 房间重建 / 刷新后 key 可能消失，补丁离开已渲染行后需裁剪选择集合。
+    // 房间重建 / 刷新后 key 可能消失，需裁剪选择集合。
     private void PruneCampfireSelection()
     {
         if (_campfireSelection.Selected.Count == 0)

@@ -136,7 +136,6 @@ namespace PeakTp
 
             // 2) 角色数据：补充在线玩家的详细信息；本地角色即使暂未出现在在线列表也会保留
             List<Character> characters = CollectCharacters();
-            Character local = Character.localCharacter;
 
             for (int c = 0; c < characters.Count; c++)
             {

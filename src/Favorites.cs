@@ -78,7 +78,7 @@ internal static class Favorites
 
     internal static void Init()
     {
-        string dir = Path.Combine(Paths.ConfigPath, "com.github.jallaria.peaktp");
+        string dir = Path.Combine(Paths.ConfigPath, Plugin.Guid);
         try { Directory.CreateDirectory(dir); }
         catch (Exception ex) { Plugin.LogWarning("无法创建收藏目录 " + dir + "：" + ex.Message); }
         _filePath = Path.Combine(dir, "favorites.json");

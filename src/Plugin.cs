@@ -10,7 +10,7 @@ namespace PeakTp
     /// <summary>
     /// PEAK 玩家传送面板（PeakTp）：基于 BepInEx 5 + Harmony 的游戏内传送工具。
     /// </summary>
-    [BepInPlugin("com.github.jallaria.peaktp", "PEAK 玩家传送面板", "1.3.2")]
+    [BepInPlugin(Guid, DisplayName, Version)]
     [BepInProcess("PEAK.exe")]
     public sealed class Plugin : BaseUnityPlugin
     {
@@ -45,7 +45,7 @@ namespace PeakTp
                 // This keeps the panel component and this Update loop alive across scene loads.
                 DontDestroyOnLoad(gameObject);
 
-                LogInfo("PEAK 玩家传送面板 v" + Version + " 已加载。按 "
+                LogInfo(DisplayName + " v" + Version + " 已加载。按 "
                     + KeyUtil.Describe(ModConfig.ToggleKeyCode)
                     + " 打开传送面板（按键可在 cfg 或面板内修改）。");
 

@@ -468,7 +468,7 @@ internal sealed class TeleportPanel : MonoBehaviour
     {
         GUILayout.BeginHorizontal();
         GUILayout.Label("玩家传送", UiTheme.Title, GUILayout.Width(UiTheme.Px(96f)));
-        Badge("v1.3.2", UiTheme.BadgeInfo, 54f);
+        Badge("v" + Plugin.Version, UiTheme.BadgeInfo, 54f);
         GUILayout.Space(UiTheme.Px(8f));
         TabButton("玩家", TabPlayers);
         TabButton("标点", TabPing);
@@ -1461,13 +1461,13 @@ internal sealed class TeleportPanel : MonoBehaviour
         GUILayout.BeginVertical(UiTheme.Card, GUILayout.ExpandWidth(true), GUILayout.ExpandHeight(true));
         _aboutScroll = GUILayout.BeginScrollView(_aboutScroll, false, false, GUILayout.ExpandHeight(true));
 
-        GUILayout.Label("PEAK 玩家传送面板", UiTheme.Title);
+        GUILayout.Label(Plugin.DisplayName, UiTheme.Title);
         GUILayout.Label("为阿青制作", UiTheme.AboutDedication);
         GUILayout.Space(UiTheme.Px(10f));
-        GUILayout.Label("作者：jallaria", UiTheme.Label);
-        GUILayout.Label("GUID：com.github.jallaria.peaktp", UiTheme.Label);
+        GUILayout.Label("作者：" + Plugin.Author, UiTheme.Label);
+        GUILayout.Label("GUID：" + Plugin.Guid, UiTheme.Label);
         GUILayout.Label("文件：com.github.jallaria.peaktp.dll", UiTheme.Label);
-        GUILayout.Label("版本：v1.3.2", UiTheme.Label);
+        GUILayout.Label("版本：v" + Plugin.Version, UiTheme.Label);
         GUILayout.Space(UiTheme.Px(8f));
         UiTheme.Fill(GUILayoutUtility.GetRect(1f, 1f, GUILayout.ExpandWidth(true)), UiTheme.TexRowSel);
         GUILayout.Space(UiTheme.Px(8f));
